@@ -19,6 +19,7 @@ namespace Heroica
                 // image lives.
                 MemoryStream copy = new MemoryStream();
                 source.CopyTo(copy);
+                copy.Position = 0;
                 return Image.FromStream(copy);
             }
         }

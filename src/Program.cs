@@ -51,9 +51,8 @@ namespace Heroica
                     case "--code": o.Code = next; i += 1; break;
                     case "--minecraft-dir": o.MinecraftDir = next; i += 1; break;
                     case "--game-dir": o.GameDir = next; i += 1; break;
-                    // int.Parse throws on a missing or non-numeric value, and this is outside any
-                    // try.
-                    case "--memory": o.MemoryGb = int.Parse(next); i += 1; break;
+                    // A missing or non-numeric value keeps the default.
+                    case "--memory": o.MemoryGb = int.TryParse(next, out int gb) ? gb : o.MemoryGb; i += 1; break;
                     case "--log": logFile = next; i += 1; break;
                     case "--screenshot": screenshot = next; i += 1; break;
                     case "--demo": demo = next; i += 1; break;
