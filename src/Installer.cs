@@ -180,7 +180,7 @@ namespace Heroica
             string source = cloud ? CloudBase(options.Cloud) : BaseUrl(options.Server) + "/heroica/";
             string minecraft = options.MinecraftDir;
             string game = options.Game();
-            Log("" + (cloud ? "cloud " : "server ") + source + ", minecraft " + minecraft + ", game " + game
+            Log((cloud ? "cloud " : "server ") + source + ", minecraft " + minecraft + ", game " + game
                 + ", memory " + options.MemoryGb + "G");
 
             // Name and code first: a bad name costs nothing, the rest takes
