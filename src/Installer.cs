@@ -255,9 +255,9 @@ namespace Heroica
 
             // A fresh options.txt would otherwise come out in the default
             // locale.
-            string options_ = Path.Combine(game, "options.txt");
-            if (!File.Exists(options_))
-                File.WriteAllText(options_, "lang:ko_kr\n", new UTF8Encoding(false));
+            string gameOptions = Path.Combine(game, "options.txt");
+            if (!File.Exists(gameOptions))
+                File.WriteAllText(gameOptions, "lang:ko_kr\n", new UTF8Encoding(false));
 
             Progress(0, 0);
             Version = release.Version;
